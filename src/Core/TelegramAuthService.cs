@@ -57,6 +57,12 @@ public class TelegramAuthService : IDisposable
     /// </summary>
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(45) };
 
+    /// <summary>
+    /// The Bot API's base address: TELEGRAM_API_BASE when set (a stand-in on this machine), else Telegram's own.
+    /// </summary>
+    private static string ApiBase =>
+        Environment.GetEnvironmentVariable("TELEGRAM_API_BASE") ?? "https://api.telegram.org";
+
     private SoldedexConfig?          _config;
     private CancellationTokenSource? _cts;
     private int                     _lastUpdateId;
@@ -88,7 +94,7 @@ public class TelegramAuthService : IDisposable
         catch { return false; }
     }
 
-    public async Task<bool> SaveConfigAsync(string botToken, long[] allowedIds)
+    public async Task<bool> SaveConfigAsync(string botToken, long[]? allowedIds)
     {
         try
         {
@@ -120,7 +126,7 @@ public class TelegramAuthService : IDisposable
     {
         try
         {
-            var getMeJson = await _http.GetStringAsync($"https://api.telegram.org/bot{token}/getMe");
+            var getMeJson = await _http.GetStringAsync($"{ApiBase}/bot{token}/getMe");
             var node = JsonNode.Parse(getMeJson);
             if (node?["ok"]?.GetValue<bool>() == true)
                 return node["result"]?["username"]?.GetValue<string>() ?? "";
@@ -221,7 +227,7 @@ public class TelegramAuthService : IDisposable
     private async Task PollLoop(CancellationToken ct)
     {
         if (_config == null) return;
-        var apiBase = $"https://api.telegram.org/bot{_config.BotToken}";
+        var apiBase = $"{ApiBase}/bot{_config.BotToken}";
 
         OnStatusUpdate?.Invoke("Telegramとの接続を確立中...");
 
@@ -336,7 +342,7 @@ public class TelegramAuthService : IDisposable
         try
         {
             if (_config == null) return;
-            var url  = $"https://api.telegram.org/bot{_config.BotToken}/sendMessage";
+            var url  = $"{ApiBase}/bot{_config.BotToken}/sendMessage";
             var body = new { chat_id = chatId, text };
             var json = JsonSerializer.Serialize(body);
             await _http.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
