@@ -95,8 +95,7 @@ public static class SoldedexEngine
         }
 
         // The video sample entry: the fixed VisualSampleEntry fields (78 bytes), then its child boxes.
-        int stsd = Box(d, "stsd", video.StblStart, video.StblEnd);
-        int avc1 = stsd + 16, avc1End = avc1 + (int)Mp4Parser.ReadU32(d, avc1);
+        int avc1 = video.Avc1, avc1End = avc1 + (int)Mp4Parser.ReadU32(d, avc1);
         byte[] fixedFields = d[(avc1 + 8)..(avc1 + 86)];
         int avcC = Box(d, "avcC", avc1 + 86, avc1End);
         byte[] avccContent = d[(avcC + 8)..(avcC + (int)Mp4Parser.ReadU32(d, avcC))];
@@ -188,7 +187,7 @@ public static class SoldedexEngine
     }
 
     private record VideoTrack(int TrakPos, int TrakEnd, int MdiaStart, int MdiaEnd, int MinfStart, int MinfEnd,
-        int StblStart, int StblEnd, List<(int chunk, long offset, uint size)> Samples);
+        int StblStart, int StblEnd, int Avc1, List<(int chunk, long offset, uint size)> Samples);
 
     /// <summary>Finds the video track as the window's LoadVideoFile does and locates its samples.</summary>
     private static VideoTrack ReadVideoTrack(byte[] d, int moov, int moovSize)
@@ -203,11 +202,12 @@ public static class SoldedexEngine
         if (mdia == null || minf == null || stbl == null)
             throw new InvalidDataException("The video track has no sample table.");
         int sStart = stbl.Value + 8, sEnd = stbl.Value + (int)stblSize!.Value;
-        int stsd = Box(d, "stsd", sStart, sEnd);
-        if (System.Text.Encoding.Latin1.GetString(d, stsd + 20, 4) != "avc1")
+        // The first sample entry follows the stsd's version, flags and entry count.
+        int avc1 = Box(d, "stsd", sStart, sEnd) + 16;
+        if (System.Text.Encoding.Latin1.GetString(d, avc1 + 4, 4) != "avc1")
             throw new InvalidDataException("The video is not H.264 (avc1).");
         return new VideoTrack(trak.Value, tEnd, mdia.Value + 8, mdia.Value + (int)mdiaSize!.Value,
-            minf.Value + 8, minf.Value + (int)minfSize!.Value, sStart, sEnd, LocateSamples(d, sStart, sEnd));
+            minf.Value + 8, minf.Value + (int)minfSize!.Value, sStart, sEnd, avc1, LocateSamples(d, sStart, sEnd));
     }
 
     /// <summary>Each sample's chunk (0-based), file offset and size, from stsc, stsz and stco or co64.</summary>
