@@ -30,43 +30,21 @@ public static class SoldedexEngine
 
         var sizes = video.Samples.Select(s => s.size).ToList();
         var stts = Mp4Parser.ParseStts(d, Box(d, "stts", video.StblStart, video.StblEnd));
-        var deltas = stts.SelectMany(e => Enumerable.Repeat(e.delta, (int)e.count)).ToList();
+        var deltas = Expand(stts);
         var (cttsPos, _, _) = Mp4Parser.FindBox(d, "ctts", video.StblStart, video.StblEnd);
         var (stssPos, _, _) = Mp4Parser.FindBox(d, "stss", video.StblStart, video.StblEnd);
         int original = sizes.Count;
         long durationTicks = deltas.Sum(x => (long)x);
 
         progress("Building ghost frames", 0.2);
-        var newSizes = new List<uint>(original * multiplier);
-        var newDeltas = new List<uint>(original * multiplier);
-        for (int i = 0; i < original; i++)
-        {
-            // Ghosts take an equal share of the real frame's delta; the real frame keeps the rest.
-            uint delta = i < deltas.Count ? deltas[i] : 0;
-            uint ghost = delta / (uint)multiplier;
-            newSizes.Add(sizes[i]);
-            newDeltas.Add(delta - ghost * (uint)(multiplier - 1));
-            for (int g = 1; g < multiplier; g++)
-            {
-                newSizes.Add(0);
-                newDeltas.Add(ghost);
-            }
-        }
-        var newStts = Runs(newDeltas);
+        // Ghosts are empty and take an equal share of the real frame's delta; the real frame keeps
+        // the rest of it and its own composition offset.
+        uint m = (uint)multiplier;
+        var newSizes = WithGhosts(sizes, original, multiplier, size => size, _ => 0);
+        var newStts = Runs(WithGhosts(deltas, original, multiplier, delta => delta - delta / m * (m - 1), delta => delta / m));
         long newDuration = newStts.Sum(e => (long)e.count * e.delta);
-
-        List<(uint count, uint delta)>? newCtts = null;
-        if (cttsPos != null)
-        {
-            var offsets = Mp4Parser.ParseStts(d, cttsPos.Value).SelectMany(e => Enumerable.Repeat(e.delta, (int)e.count)).ToList();
-            var expanded = new List<uint>(original * multiplier);
-            for (int i = 0; i < original; i++)
-            {
-                expanded.Add(i < offsets.Count ? offsets[i] : 0);
-                expanded.AddRange(Enumerable.Repeat(0u, multiplier - 1));
-            }
-            newCtts = Runs(expanded);
-        }
+        var newCtts = cttsPos == null ? null
+            : Runs(WithGhosts(Expand(Mp4Parser.ParseStts(d, cttsPos.Value)), original, multiplier, offset => offset, _ => 0));
         var newStss = stssPos == null ? null
             : Mp4Parser.ParseStco(d, stssPos.Value).Select(n => (n - 1) * (uint)multiplier + 1).ToList();
 
@@ -324,7 +302,7 @@ public static class SoldedexEngine
     }
 
     private static int Box(byte[] d, string type, int start, int end) =>
-        Mp4Parser.FindBox(d, type, start, end).offset ?? throw new InvalidDataException($"The sample table has no {type} box.");
+        Mp4Parser.FindBox(d, type, start, end).offset ?? throw new InvalidDataException($"The file has no {type} box where one is needed.");
 
     /// <summary>The whole box of that type, or an empty array when there is none.</summary>
     private static byte[] Slice(byte[] d, string type, int start, int end)
@@ -340,6 +318,23 @@ public static class SoldedexEngine
         content[0] = version;
         return Mp4Builder.BuildBox(type, content);
     }
+
+    /// <summary>Each of the first count values followed by multiplier − 1 ghost values; missing values read as 0.</summary>
+    private static List<uint> WithGhosts(List<uint> values, int count, int multiplier, Func<uint, uint> real, Func<uint, uint> ghost)
+    {
+        var result = new List<uint>(count * multiplier);
+        for (int i = 0; i < count; i++)
+        {
+            uint value = i < values.Count ? values[i] : 0;
+            result.Add(real(value));
+            for (int g = 1; g < multiplier; g++) result.Add(ghost(value));
+        }
+        return result;
+    }
+
+    /// <summary>A run-length table (stts or ctts) as one value per sample.</summary>
+    private static List<uint> Expand(List<(uint count, uint delta)> runs) =>
+        runs.SelectMany(e => Enumerable.Repeat(e.delta, (int)e.count)).ToList();
 
     private static List<(uint count, uint delta)> Runs(List<uint> values)
     {
