@@ -85,6 +85,8 @@ public partial class MainWindow : Window
 
     private async void InitializeAuth()
     {
+        // A reload of the page starts this again, so the service it replaces stops polling.
+        _auth?.Dispose();
         _auth = new TelegramAuthService();
 
         // Service events may be raised off the UI thread, so each is marshalled through the

@@ -30,6 +30,9 @@ public class SoldedexEngineTests : IDisposable
         for (int i = 0; i < outVideo.Count; i++)
             Assert.Equal(i % 10 == 0 ? inVideo[i / 10] : Array.Empty<byte>(), outVideo[i]);
         Assert.Equal(Track(input, "soun").samples, Track(written, "soun").samples);
+        // The comment's meta holds a whole hdlr: 8-byte header, 24 bytes of fields and the name's terminator.
+        int meta = Mp4Parser.FindBoxPath(written, new[] { "moov", "udta", "meta" }).offset!.Value;
+        Assert.Equal(33u, Mp4Parser.ReadU32(written, meta + 12));
 
         Assert.True(stats.QualityGuardPassed);
         Assert.Equal((30, 300, 270, 10), (stats.OriginalFrames, stats.DeclaredFrames, stats.GhostFrames, stats.Multiplier));

@@ -224,7 +224,7 @@ public static class Mp4Builder
         var ilstBox = BuildBox("ilst", cmtBox);
 
         // meta box: version/flags(4) + hdlr + ilst
-        var hdlrBytes = new byte[21];
+        var hdlrBytes = new byte[25];
         System.Text.Encoding.Latin1.GetBytes("mdirappl", 0, 8, hdlrBytes, 8);
         var hdlrBox = BuildBox("hdlr", hdlrBytes);
 

@@ -218,8 +218,9 @@ public class TelegramAuthService : IDisposable
         // Cancelling the previous source first means an earlier loop stops at its next await.
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
+        var token = _cts.Token;
         // The loop runs on a thread-pool thread, so all three events are raised off the UI thread.
-        _ = Task.Run(() => PollLoop(_cts.Token));
+        _ = Task.Run(() => PollLoop(token));
     }
 
     public void StopPolling() => _cts?.Cancel();
@@ -241,8 +242,8 @@ public class TelegramAuthService : IDisposable
                 var url     = $"{apiBase}/getUpdates" +
                               $"?offset={_lastUpdateId + 1}&timeout=25" +
                               $"&allowed_updates=[\"message\"]";
-                // An HttpClient timeout surfaces as TaskCanceledException, so it ends the loop
-                // just as cancellation does.
+                // An HttpClient timeout surfaces as TaskCanceledException too; only cancellation
+                // ends the loop, and a timeout is retried as any other error.
                 var json    = await _http.GetStringAsync(url, ct);
                 var doc     = JsonNode.Parse(json);
                 if (doc == null) continue;
@@ -318,7 +319,7 @@ public class TelegramAuthService : IDisposable
                     }
                 }
             }
-            catch (TaskCanceledException) { break; }
+            catch (TaskCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (HttpRequestException)
             {
                 OnStatusUpdate?.Invoke("接続エラー — 再試行中...");
