@@ -294,28 +294,27 @@ public partial class MainWindow : Window
         if (moovPos.HasValue && moovSize.HasValue)
         {
             // The "vide" handler type picks the video track rather than audio or other tracks.
-            byte[] vlbl = System.Text.Encoding.Latin1.GetBytes("vide");
-            var (trakPos, trakSize, _) = Mp4Parser.FindTrackByHandler(bytes, moovPos.Value, (int)moovSize.Value, vlbl);
+            byte[] videoHandler = System.Text.Encoding.Latin1.GetBytes("vide");
+            var (trakPos, trakSize, _) = Mp4Parser.FindTrackByHandler(bytes, moovPos.Value, (int)moovSize.Value, videoHandler);
 
             if (trakPos.HasValue && trakSize.HasValue)
             {
                 // The 8 skips the trak header (size and type) so the search starts at its
-                // children; tEnd is the exclusive end of the box.
-                int tAbs = trakPos.Value + 8;
-                int tEnd = trakPos.Value + (int)trakSize.Value;
+                // children; trakEnd is the exclusive end of the box.
+                int trakStart = trakPos.Value + 8;
+                int trakEnd = trakPos.Value + (int)trakSize.Value;
 
-                // Despite the minf names, this resolves the full path and returns the stbl box,
-                // whose children hold stsz and stts.
-                var (minfPos, minfSize, _) = Mp4Parser.FindBoxPath(
-                    bytes, new[] { "mdia", "minf", "stbl" }, tAbs, tEnd);
+                // The stbl box, whose children hold stsz and stts.
+                var (stblPos, stblSize, _) = Mp4Parser.FindBoxPath(
+                    bytes, new[] { "mdia", "minf", "stbl" }, trakStart, trakEnd);
 
-                if (minfPos.HasValue && minfSize.HasValue)
+                if (stblPos.HasValue && stblSize.HasValue)
                 {
-                    int sAbs = minfPos.Value + 8;
-                    int sEnd = minfPos.Value + (int)minfSize.Value;
+                    int stblStart = stblPos.Value + 8;
+                    int stblEnd = stblPos.Value + (int)stblSize.Value;
 
-                    var (stszPos, _, _) = Mp4Parser.FindBox(bytes, "stsz", sAbs, sEnd);
-                    var (sttsPos, sttsSize, _) = Mp4Parser.FindBox(bytes, "stts", sAbs, sEnd);
+                    var (stszPos, _, _) = Mp4Parser.FindBox(bytes, "stsz", stblStart, stblEnd);
+                    var (sttsPos, _, _) = Mp4Parser.FindBox(bytes, "stts", stblStart, stblEnd);
 
                     if (stszPos.HasValue)
                     {
@@ -330,7 +329,7 @@ public partial class MainWindow : Window
                         if (stts.Count > 0)
                         {
                             var (mdhdPos, _, _) = Mp4Parser.FindBoxPath(
-                                bytes, new[] { "mdia", "mdhd" }, tAbs, tEnd);
+                                bytes, new[] { "mdia", "mdhd" }, trakStart, trakEnd);
                             if (mdhdPos.HasValue)
                             {
                                 // Offsets assume the version 0 mdhd layout: 8-byte box header, 4
@@ -343,7 +342,7 @@ public partial class MainWindow : Window
                                 durationSeconds = (double)durationTicks / timescale;
                                 // Frame rate comes from the first stts run's sample delta only,
                                 // e.g. timescale 90,000 with delta 1,500 gives 60 fps.
-                                frameRate = (double)timescale / stts[0].Item2;
+                                frameRate = (double)timescale / stts[0].delta;
                             }
                         }
                     }
