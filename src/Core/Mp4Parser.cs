@@ -20,23 +20,23 @@ public static class Mp4Parser
     }
     public static (int? offset, long? size, int headerSize) FindBox(ReadOnlySpan<byte> data, string boxType, int offset = 0, int end = -1)
     {
-        int arrayLen = end < 0 ? data.Length : end;
+        int searchEnd = end < 0 ? data.Length : end;
         int o = offset;
-        while (o + 8 <= arrayLen)
+        while (o + 8 <= searchEnd)
         {
             uint rawLen = ReadU32(data, o);
-            string ct = System.Text.Encoding.Latin1.GetString(data.Slice(o + 4, 4));
+            string type = System.Text.Encoding.Latin1.GetString(data.Slice(o + 4, 4));
             long len;
             int hLen;
             if (rawLen == 1)
             {
-                if (o + 16 > arrayLen) break;
+                if (o + 16 > searchEnd) break;
                 len = (long)ReadU64(data, o + 8);
                 hLen = 16;
             }
             else if (rawLen == 0)
             {
-                len = arrayLen - o;
+                len = searchEnd - o;
                 hLen = 8;
             }
             else
@@ -46,7 +46,7 @@ public static class Mp4Parser
                 hLen = 8;
             }
 
-            if (ct == boxType)
+            if (type == boxType)
                 return (o, len, hLen);
 
             if (len <= 0) break;
@@ -67,7 +67,7 @@ public static class Mp4Parser
             while (cur + 8 <= parentEnd)
             {
                 uint rawLen = ReadU32(data, cur);
-                string ct = System.Text.Encoding.Latin1.GetString(data.Slice(cur + 4, 4));
+                string type = System.Text.Encoding.Latin1.GetString(data.Slice(cur + 4, 4));
                 long len;
                 int hLen;
                 if (rawLen == 1)
@@ -88,7 +88,7 @@ public static class Mp4Parser
                     hLen = 8;
                 }
 
-                if (ct == target)
+                if (type == target)
                 {
                     if (i == path.Length - 1)
                         return (cur, len, hLen);
@@ -112,7 +112,7 @@ public static class Mp4Parser
         while (tOff + 8 <= tEnd)
         {
             uint rawLen = ReadU32(data, tOff);
-            string ct = System.Text.Encoding.Latin1.GetString(data.Slice(tOff + 4, 4));
+            string type = System.Text.Encoding.Latin1.GetString(data.Slice(tOff + 4, 4));
             long tLen;
             int hLen;
             if (rawLen == 1)
@@ -133,7 +133,7 @@ public static class Mp4Parser
                 hLen = 8;
             }
 
-            if (ct == "trak")
+            if (type == "trak")
             {
                 var hdlr = FindBoxPath(data, new[] { "mdia", "hdlr" }, tOff + hLen, (int)(tOff + tLen));
                 if (hdlr.offset != null && data.Slice(hdlr.offset.Value + 16, 4).SequenceEqual(handler))
@@ -220,9 +220,9 @@ public static class Mp4Parser
         if (stcoOff != null)
         {
             var co = ParseStco(data, stcoOff.Value);
-            var l = new List<ulong>(co.Count);
-            foreach (var v in co) l.Add(v);
-            return l;
+            var offsets = new List<ulong>(co.Count);
+            foreach (var v in co) offsets.Add(v);
+            return offsets;
         }
         var (co64Off, _, _) = FindBox(data, "co64", sbStart, sbEnd);
         if (co64Off != null)
