@@ -228,7 +228,7 @@ public class TelegramAuthService : IDisposable
     private async Task PollLoop(CancellationToken ct)
     {
         if (_config == null) return;
-        var apiBase = $"{ApiBase}/bot{_config.BotToken}";
+        var botUrl = $"{ApiBase}/bot{_config.BotToken}";
 
         OnStatusUpdate?.Invoke("Telegramとの接続を確立中...");
 
@@ -239,7 +239,7 @@ public class TelegramAuthService : IDisposable
                 // The offset is one past the highest update already seen, which tells Telegram to
                 // drop earlier updates. For example, a last id of 100 gives offset=101, so update
                 // 100 is not delivered again.
-                var url     = $"{apiBase}/getUpdates" +
+                var url     = $"{botUrl}/getUpdates" +
                               $"?offset={_lastUpdateId + 1}&timeout=25" +
                               $"&allowed_updates=[\"message\"]";
                 // An HttpClient timeout surfaces as TaskCanceledException too; only cancellation
