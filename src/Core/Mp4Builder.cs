@@ -217,7 +217,7 @@ public static class Mp4Builder
         Buffer.BlockCopy(commentBytes, 0, dataContent, 8, commentBytes.Length);
         var dataBox = BuildBox("data", dataContent);
 
-        // ®cmt box wraps data box
+        // ©cmt box wraps data box
         var cmtBox = BuildBox(new byte[] { 0xA9, 0x63, 0x6D, 0x74 }, dataBox);
 
         // ilst box wraps cmt box
