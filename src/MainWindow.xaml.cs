@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         // Messages sent before the browser core exists are dropped, not queued.
         if (MainWebView?.CoreWebView2 != null)
         {
-            string json = System.Text.Json.JsonSerializer.Serialize(obj);
+            string json = JsonSerializer.Serialize(obj);
             MainWebView.CoreWebView2.PostWebMessageAsJson(json);
         }
     }
